@@ -1,0 +1,132 @@
+// WKLocModApp/Apply/HookThirdParty.cs
+using System;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.UI;
+using WKLoc.Assets;
+using WKLoc.Collect;
+using WKLoc.Core;
+
+namespace WKLoc.Apply
+{
+    /// <summary>
+    /// These hooks handle text shown through scrawl, typewriter and TAnim components. They
+    /// translate the string before it is parsed, then suppress the generic setter hooks for the
+    /// duration of the call.
+    /// </summary>
+    public static class HookThirdParty
+    {
+        /// <summary>
+        /// Known strings are resolved from the store, and unknown ones are handed to
+        /// TextCollector.Capture.
+        /// </summary>
+        private static string Translate(string s) =>
+            ThirdPartyTextTranslator.TranslateOrCapture(s, WkLocPlugin.Store.Resolve, TextCollector.Capture);
+
+        private static TMPro.TMP_FontAsset ResolveTmpFont(string fullName)
+        {
+            if (string.IsNullOrWhiteSpace(fullName)) return null;
+            string file = WkLocPlugin.Store.GetFont(fullName);
+            if (file == null)
+            {
+                // The lower-case lookup is a fallback, and it is skipped when lowering leaves the
+                // name unchanged, to avoid a duplicate lookup.
+                string lower = fullName.ToLowerInvariant();
+                if (lower != fullName) file = WkLocPlugin.Store.GetFont(lower);
+            }
+            return FontProvider.GetTmp(file);
+        }
+
+        [HarmonyPatch(typeof(UT_TextScrawl), nameof(UT_TextScrawl.ShowText))]
+        public static class Scrawl_ShowText
+        {
+            [HarmonyPrefix]
+            public static void BeforeScrawlStarts(UT_TextScrawl __instance, ref string s)
+            {
+                if (TextPipeline.Enabled)
+                {
+                    // The untranslated string is kept so later reapply and font lookups can
+                    // recover the source from the child text component.
+                    string source = s;
+                    s = Translate(s);
+                    var tmp = __instance.GetComponentInChildren<TMPro.TMP_Text>(true);
+                    if (tmp != null)
+                        TextPipeline.RememberSourceText(tmp, source);
+                    else
+                    {
+                        var legacy = __instance.GetComponentInChildren<Text>(true);
+                        if (legacy != null)
+                            TextPipeline.RememberSourceText(legacy, source);
+                    }
+                }
+                // The depth is incremented even when the pipeline is disabled, so the finalizer's
+                // unconditional decrement always balances it.
+                TextPipeline.HookSuppressionDepth++;
+            }
+
+            /// <summary>
+            /// As a finalizer, this runs even if ShowText throws, so the suppression depth cannot
+            /// stay raised.
+            /// </summary>
+            [HarmonyFinalizer]
+            public static void AfterScrawlAttempt() => TextPipeline.HookSuppressionDepth--;
+        }
+
+        [HarmonyPatch(typeof(Febucci.UI.Core.TypewriterCore), nameof(Febucci.UI.Core.TypewriterCore.ShowText), new Type[] { typeof(string) })]
+        public static class Typewriter_ShowText
+        {
+            [HarmonyPrefix]
+            public static void BeforeTypewriterStarts(ref string text)
+            {
+                if (TextPipeline.Enabled)
+                    text = Translate(text);
+                TextPipeline.HookSuppressionDepth++;
+            }
+
+            [HarmonyFinalizer]
+            public static void AfterTypewriterAttempt() => TextPipeline.HookSuppressionDepth--;
+        }
+
+        [HarmonyPatch(typeof(Febucci.UI.Core.TAnimCore), nameof(Febucci.UI.Core.TAnimCore.ConvertText))]
+        public static class TAnim_ConvertText
+        {
+            [HarmonyPrefix]
+            public static void BeforeAnimatorParse(Febucci.UI.Core.TAnimCore __instance, ref string textToParse)
+            {
+                if (TextPipeline.Enabled)
+                {
+                    if (WkLocPlugin.Cfg.DebugLog.Value)
+                    {
+                        string src2 = textToParse ?? "<null>";
+                        string res = WkLocPlugin.Store.Resolve(src2);
+                        bool hit = res != null && res != src2;
+                        Debug.Log($"[WKLoc] TAnim.ConvertText src=[{src2}] len={src2.Length} hit={(hit ? "YES" : "NO")}");
+                    }
+
+                    // Null becomes empty here, so the comparison and RememberSourceText never
+                    // receive null.
+                    string original = textToParse ?? string.Empty;
+                    textToParse = Translate(textToParse);
+
+                    if (__instance is Febucci.UI.TextAnimator_TMP tapTmp && tapTmp.TMProComponent != null)
+                    {
+                        // The source is remembered only when translation changed the string.
+                        if (textToParse != original)
+                            TextPipeline.RememberSourceText(tapTmp.TMProComponent, original);
+                        // The font is looked up by the remembered source text, or by original when
+                        // none is stored, so the font key stays the untranslated string.
+                        var fixedFont = ResolveTmpFont(TextPipeline.RecallSourceText(tapTmp.TMProComponent, original));
+                        if (fixedFont != null) FontProvider.TryApply(tapTmp.TMProComponent, fixedFont);
+
+                        if (WkLocPlugin.Cfg.DebugLog.Value)
+                            Debug.Log($"[WKLoc] TAnim font now=[{(tapTmp.TMProComponent.font != null ? tapTmp.TMProComponent.font.name : "<null>")}] go='{tapTmp.TMProComponent.gameObject.name}'");
+                    }
+                }
+                TextPipeline.HookSuppressionDepth++;
+            }
+
+            [HarmonyFinalizer]
+            public static void AfterAnimatorParseAttempt() => TextPipeline.HookSuppressionDepth--;
+        }
+    }
+}
