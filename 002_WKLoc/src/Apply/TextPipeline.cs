@@ -179,7 +179,7 @@ namespace WKLoc.Apply
         }
 
         // One-shot population of every live control under a root.
-        public static void ApplyAllInChildren(Component root, bool includeInactive = true)
+        public static void ApplyAllInChildren(Component root, bool includeInactive = true, bool force = false)
         {
             // TMP and legacy text are handled before the input fields. Any exception ends the
             // sweep quietly, leaving later components as they were.
@@ -187,17 +187,25 @@ namespace WKLoc.Apply
             try
             {
                 foreach (var text in root.GetComponentsInChildren<TMP_Text>(includeInactive))
-                    ApplyAll(text);
+                    ApplyAll(text, text.text, force);
                 foreach (var text in root.GetComponentsInChildren<Text>(includeInactive))
-                    ApplyAll(text);
+                    ApplyAll(text, text.text, force);
                 foreach (var input in root.GetComponentsInChildren<InputField>(includeInactive))
-                    ApplyAll(input);
+                    ApplyAll(input, input.text, force);
                 foreach (var input in root.GetComponentsInChildren<TMP_InputField>(includeInactive))
-                    ApplyAll(input);
+                    ApplyAll(input, input.text, force);
             }
             catch
             {
             }
+        }
+
+        // With force, text already showing its assigned translation is re-applied from its
+        // remembered source, as ForceRefresh does, instead of being skipped.
+        static void ApplyAll(Component c, string current, bool force)
+        {
+            if (!force || !IsAssigned(c, current)) ApplyAll(c);
+            else if (!TextGuards.IsTAnim(c)) Reapply(c, !TextGuards.HasScrawl(c));
         }
 
         static void TranslateInPlace(object component)
