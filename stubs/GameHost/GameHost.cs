@@ -49,7 +49,8 @@ public sealed class GameHost
         if (line.Length == 0 || line.StartsWith("#")) return true;
         string[] words = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
         string verb = words[0], name = words.Length > 1 ? words[1] : "";
-        string rest = line.Substring(verb.Length).Trim();
+        string rest = line.Substring(verb.Length).Trim().Replace("\\n", "\n");
+        string[] restParts = rest.Split('|');
         string text = (words.Length > 2 ? words[2] : "").Replace("\\n", "\n");
         string[] parts = text.Split('|');
         switch (verb)
@@ -67,12 +68,12 @@ public sealed class GameHost
                 Print(name);
                 break;
             case "console": Get<TextMeshProUGUI>(name, Get<CommandConsole>("CommandConsole").transform).text = text; Print(name); break;
-            case "scrawl": Get<UT_TextScrawl>(name); Get<TextMeshProUGUI>(name); Get<UT_TextScrawl>(name).ShowText(text); Print(name); break;
+            case "scrawl": var scrawl = Get<UT_TextScrawl>(name); Get<TextMeshProUGUI>(name); scrawl.ShowText(text); Print(name); break;
             case "typewriter": Get<TextAnimator_TMP>(name); Get<TextMeshProUGUI>(name); Get<TypewriterCore>(name).ShowText(text); Print(name); break;
-            case "tanim": Get<TextAnimator_TMP>(name); Get<TextMeshProUGUI>(name); Get<TextAnimator_TMP>(name).text = text; Print(name); break;
-            case "objective": Viewer().CreateOrUpdateObjective(rest.Split('|')[0], rest.Split('|').ElementAtOrDefault(1) ?? ""); Print("ObjectiveViewer"); break;
+            case "tanim": var animator = Get<TextAnimator_TMP>(name); Get<TextMeshProUGUI>(name); animator.text = text; Print(name); break;
+            case "objective": Viewer().CreateOrUpdateObjective(restParts[0], restParts.ElementAtOrDefault(1) ?? ""); Print("ObjectiveViewer"); break;
             case "objectives": Viewer().SetTitle(rest); Print("ObjectiveViewer"); break;
-            case "menu": Get<ContextMenu_Manager>("ContextMenu_Manager").ShowMenu(rest.Replace("\\n", "\n").Split('|')); Print("ContextMenu_Manager"); break;
+            case "menu": Get<ContextMenu_Manager>("ContextMenu_Manager").ShowMenu(restParts); Print("ContextMenu_Manager"); break;
             case "osfile":
                 bool first = !_objects.ContainsKey(name);
                 if (first) Get<OS_File>(name).Initialize(text); else Get<OS_File>(name).SetText(text);
