@@ -12,7 +12,10 @@ namespace WKLoc.Core
     /// </summary>
     public sealed class TranslationStore
     {
-        private static readonly Regex Placeholder = new Regex(@"\\\{(\d+)}", RegexOptions.Compiled);
+        /// <summary>A {n} placeholder as Regex.Escape leaves it in a key.</summary>
+        private static readonly Regex EscapedPlaceholder = new Regex(@"\\\{(\d+)}", RegexOptions.Compiled);
+        /// <summary>A {n} placeholder in a template's value.</summary>
+        private static readonly Regex TemplatePlaceholder = new Regex(@"\{(\d+)}", RegexOptions.Compiled);
         private static readonly Regex GroupRef = new Regex(@"\$(\d+)", RegexOptions.Compiled);
         private static readonly Regex AbsoluteSize = new Regex(@"^<size=(\d+(?:\.\d+)?)>", RegexOptions.Compiled | RegexOptions.IgnoreCase);
         private static readonly Regex RichTag = new Regex(@"<[^>]*>", RegexOptions.Compiled);
@@ -77,9 +80,8 @@ namespace WKLoc.Core
                     _known.Add(key);
                     // An empty value is known (not collected again) but translates nothing.
                     if (string.IsNullOrEmpty(kv.Value)) continue;
-                    Regex template = null;
-                    if (Placeholder.IsMatch(Regex.Escape(key)))
-                        template = Compile(Placeholder.Replace(Regex.Escape(key), "(?<p$1>.*?)"), kv.Key);
+                    string escaped = Regex.Escape(key);
+                    Regex template = EscapedPlaceholder.IsMatch(escaped) ? Compile(EscapedPlaceholder.Replace(escaped, "(?<p$1>.*?)"), kv.Key) : null;
                     foreach (Scope s in scopes)
                     {
                         s.Exact[key] = new Entry { Value = kv.Value, Font = font };
@@ -160,48 +162,42 @@ namespace WKLoc.Core
             if (key.Length == 0) return null;
             foreach (Scope s in ActiveScopes())
                 if (s.Exact.TryGetValue(key, out entry)) return Unescape(entry.Value);
-            foreach (Scope s in ActiveScopes())
-                foreach (Entry t in s.Templates.Values)
+            Match m;
+            if ((entry = FindMatch(key, s => s.Templates, out m)) != null)
+                return Unescape(TemplatePlaceholder.Replace(entry.Value, p =>
                 {
-                    Match m = TryMatch(t, key);
-                    if (m == null) continue;
-                    entry = t;
-                    return Unescape(Regex.Replace(t.Value, @"\{(\d+)}", p =>
-                        m.Groups["p" + p.Groups[1].Value].Success ? m.Groups["p" + p.Groups[1].Value].Value : p.Value));
-                }
-            foreach (Scope s in ActiveScopes())
-                foreach (Entry r in s.Regex.Values)
+                    Group g = m.Groups["p" + p.Groups[1].Value];
+                    return g.Success ? g.Value : p.Value;
+                }));
+            if ((entry = FindMatch(key, s => s.Regex, out m)) != null)
+                return Unescape(m.Result(entry.Value));
+            if ((entry = FindMatch(key, s => s.Splitters, out m)) != null)
+                return Unescape(GroupRef.Replace(entry.Value, g =>
                 {
-                    Match m = TryMatch(r, key);
-                    if (m == null) continue;
-                    entry = r;
-                    return Unescape(m.Result(r.Value));
-                }
-            foreach (Scope s in ActiveScopes())
-                foreach (Entry sp in s.Splitters.Values)
-                {
-                    Match m = TryMatch(sp, key);
-                    if (m == null) continue;
-                    entry = sp;
-                    return Unescape(GroupRef.Replace(sp.Value, g =>
-                    {
-                        int n = int.Parse(g.Groups[1].Value, CultureInfo.InvariantCulture);
-                        if (n >= m.Groups.Count) return g.Value;
-                        string part = m.Groups[n].Value;
-                        // A group spanning the whole text would resolve itself forever.
-                        return part == key ? part : (Resolve(part) ?? part);
-                    }));
-                }
-            entry = null;
+                    int n = int.Parse(g.Groups[1].Value, CultureInfo.InvariantCulture);
+                    if (n >= m.Groups.Count) return g.Value;
+                    string part = m.Groups[n].Value;
+                    // A group spanning the whole text would resolve itself forever.
+                    return part == key ? part : (Resolve(part) ?? part);
+                }));
             return null;
         }
 
-        /// <summary>Only entries whose anchor occurs in the text are run; an empty anchor always is.</summary>
-        private static Match TryMatch(Entry e, string key)
+        /// <summary>
+        /// The first entry of the table that matches the whole key, current level first. Only
+        /// entries whose anchor occurs in the key are run; an empty anchor always is.
+        /// </summary>
+        private Entry FindMatch(string key, Func<Scope, Dictionary<string, Entry>> table, out Match match)
         {
-            if (e.Anchor.Length > 0 && key.IndexOf(e.Anchor, StringComparison.Ordinal) < 0) return null;
-            Match m = e.Pattern.Match(key);
-            return m.Success ? m : null;
+            foreach (Scope s in ActiveScopes())
+                foreach (Entry e in table(s).Values)
+                {
+                    if (e.Anchor.Length > 0 && key.IndexOf(e.Anchor, StringComparison.Ordinal) < 0) continue;
+                    match = e.Pattern.Match(key);
+                    if (match.Success) return e;
+                }
+            match = null;
+            return null;
         }
 
         /// <summary>Canonical keys write line breaks as backslash + n.</summary>

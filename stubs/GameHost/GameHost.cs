@@ -136,16 +136,9 @@ public sealed class GameHost
         T c = go.GetComponent<T>();
         if (c != null) return c;
         c = go.AddComponent<T>();
-        if (c is InputField input) input.textComponent = Child<Text>(go, "Text");
-        if (c is TMP_InputField tmpInput) tmpInput.textComponent = Child<TextMeshProUGUI>(go, "Text");
+        if (c is InputField input) input.textComponent = GameUi.Child<Text>(c, "Text");
+        if (c is TMP_InputField tmpInput) tmpInput.textComponent = GameUi.Child<TextMeshProUGUI>(c, "Text");
         return c;
-    }
-
-    private static T Child<T>(GameObject parent, string name) where T : Component
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent.transform);
-        return go.AddComponent<T>();
     }
 
     private UI_ObjectiveViewer Viewer()

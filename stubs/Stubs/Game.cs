@@ -6,7 +6,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-internal static class GameUi
+public static class GameUi
 {
     /// <summary>A child object named name under parent, with a component of type T.</summary>
     public static T Child<T>(Component parent, string name) where T : Component
