@@ -6,6 +6,7 @@ using UnityEngine.UI;
 using WKLoc.Apply;
 using WKLoc.Loc;
 using Xunit;
+using static WKLoc.Tests.Game;
 
 namespace WKLoc.Tests
 {
@@ -29,6 +30,30 @@ namespace WKLoc.Tests
             finally { Console.SetOut(previous); }
             Assert.Contains("Failed to load broken.json", log.ToString());
             Assert.Contains("Lang dir not found", log.ToString());
+        }
+
+        [Fact]
+        public void Refresh_ShowsTheTextTheGameGaveLast()
+        {
+            Write("r4.json", "{'Exact':{'Options':'Настройки','Score: {0}':'Счёт: {0}'}}");
+            foreach (string k in new[] { "tmp", "text" })
+            {
+                string scene = Run($"{k} {k}R4a Start game", $"{k} {k}R4a Paste", $"{k} {k}R4b Start game", $"{k} {k}R4b", "scene 0");
+                string reload = Run("key F7", "frame");
+                string off = Run($"{k} {k}R4c Start game", "key F6", "frame", $"{k} {k}R4c Options", "key F7", "frame");
+                string on = Run("key F6", "frame");
+                Assert.StartsWith("\"Paste\"", Line(scene, k + "R4a"));
+                Assert.StartsWith("\"\"", Line(scene, k + "R4b"));
+                Assert.StartsWith("\"Paste\"", Line(reload, k + "R4a"));
+                Assert.StartsWith("\"Paste\"", Line(off, k + "R4a"));
+                Assert.StartsWith("\"Options\"", Line(off, k + "R4c"));
+                Assert.StartsWith("\"Настройки\"", Line(on, k + "R4c"));
+            }
+            Run("key F6", "frame");
+            string buy = Run("perk R4p Speed|Fast", "buy R4p");
+            string score = Run("key F6", "frame", "settext R4s Score: {0}|12", "scene 0");
+            Assert.StartsWith("\"PURCHASED\"", Line(buy, "Button"));
+            Assert.StartsWith("\"Счёт: 12\"", Line(score, "R4s"));
         }
 
         [Fact]

@@ -198,9 +198,14 @@ namespace WKLoc.Apply
                 TextPipeline.Transform(__instance, ref sourceText);
             }
 
+            /// <summary>
+            /// A text formatted from numbers is remembered as shown, so a refresh never brings back
+            /// its raw format.
+            /// </summary>
             [HarmonyPostfix]
-            public static void AfterSetText(TMP_Text __instance)
+            public static void AfterSetText(TMP_Text __instance, string sourceText)
             {
+                if (__instance.text != sourceText) TextPipeline.RememberSourceText(__instance, __instance.text);
                 TextPipeline.PostTransform(__instance);
             }
         }

@@ -18,8 +18,8 @@ namespace WKLoc.Apply
     public static class TextPipeline
     {
         /// <summary>
-        /// When false, Transform and ResizeOnce do nothing, and Reapply writes back the remembered
-        /// sources.
+        /// When false, Transform only remembers the game's text as the source, ResizeOnce does
+        /// nothing, and Reapply writes back the remembered sources.
         /// </summary>
         public static bool Enabled = true;
 
@@ -270,33 +270,35 @@ namespace WKLoc.Apply
         }
 
         /// <summary>
-        /// ConditionalWeakTable.Add throws on an existing key, hence Remove first. Null or empty
-        /// originals are ignored and keep any earlier source.
+        /// ConditionalWeakTable.Add throws on an existing key, hence Remove first. A null or empty
+        /// original leaves the component with no source.
         /// </summary>
         public static void RememberSourceText(object component, string original)
         {
-            if (component == null || string.IsNullOrEmpty(original)) return;
+            if (component == null) return;
             _sourceByComponent.Remove(component);
+            if (string.IsNullOrEmpty(original)) return;
             _sourceByComponent.Add(component, original);
             CacheTextDirectives(component, original);
         }
         public static void Transform(object component, ref string text)
         {
             if (SuppressSetterHooks || component == null) return;
-            if (string.IsNullOrWhiteSpace(text)) return;
+            // A text that the game clears has no source any more.
+            if (string.IsNullOrWhiteSpace(text)) { RememberSourceText(component, text); return; }
             if (component is Component cmp && TextGuards.IsCommandConsole(cmp)) return;
 
             // Already the current translated output: its reads must not be re-interpreted
             // as a new original (reads through the properties return translated text).
             if (IsAssigned(component, text)) return;
 
+            // A new text from the game, translated or not, is the component's source from then
+            // on, also while translation is off.
+            RememberSourceText(component, text);
             // Master switch ON: translate as usual.
             if (!Enabled) return;
             string orig = text;
             string resolved = WkLocPlugin.Store.Resolve(orig);
-            // Remember the original source; an untranslated text only fills an empty slot.
-            if (resolved != null && resolved != text) RememberSourceText(component, orig);
-            else if (!_sourceByComponent.TryGetValue(component, out _)) RememberSourceText(component, orig);
             if (resolved == null || resolved == text)
             {
                 // No translation: the original renders as is and is collected.
