@@ -36,7 +36,7 @@ namespace WKLoc.Core
                     sb.Append(Backslash); sb.Append('n');
                 }
                 else if (c == Nul || c == ZeroWidth) continue;
-                else if (c == Nbsp) continue;
+                else if (c == Nbsp) sb.Append(' ');
                 else sb.Append(c);
             }
 

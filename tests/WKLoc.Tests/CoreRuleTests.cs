@@ -13,7 +13,7 @@ namespace WKLoc.Tests
         [Theory]
         [InlineData("a\r\nb", "a\\nb")]
         [InlineData("a\rb", "a\\nb")]
-        [InlineData(" x\u200B\u00A0y\0 ", "xy")]
+        [InlineData(" x\u200B\u00A0y\0 ", "x y")]
         [InlineData("free <noparse></noparse>", "free")]
         public void CanonicalKey_NormalizesLineBreaksInvisiblesAndEmptyNoparse(string text, string key)
         {
