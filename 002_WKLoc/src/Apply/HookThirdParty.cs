@@ -76,10 +76,17 @@ namespace WKLoc.Apply
         public static class Typewriter_ShowText
         {
             [HarmonyPrefix]
-            public static void BeforeTypewriterStarts(ref string text)
+            public static void BeforeTypewriterStarts(Febucci.UI.Core.TypewriterCore __instance, ref string text)
             {
                 if (TextPipeline.Enabled)
+                {
+                    // The untranslated string is remembered on the animator's text, so the TAnim
+                    // hook that parses the translation next still finds the source and its font.
+                    var animator = __instance.GetComponent<Febucci.UI.TextAnimator_TMP>();
+                    if (animator != null && animator.TMProComponent != null)
+                        TextPipeline.RememberSourceText(animator.TMProComponent, text);
                     text = Translate(text);
+                }
                 TextPipeline.HookSuppressionDepth++;
             }
 
@@ -110,13 +117,16 @@ namespace WKLoc.Apply
 
                     if (__instance is Febucci.UI.TextAnimator_TMP tapTmp && tapTmp.TMProComponent != null)
                     {
-                        // The source is remembered only when translation changed the string.
-                        if (textToParse != original)
+                        // A new string is the source, unless it is the translation of the source
+                        // already remembered, which the typewriter hands on.
+                        string known = TextPipeline.RecallSourceText(tapTmp.TMProComponent, null);
+                        if (known == null || Translate(known) != original)
                             TextPipeline.RememberSourceText(tapTmp.TMProComponent, original);
                         // The font is looked up by the remembered source text, or by original when
-                        // none is stored, so the font key stays the untranslated string.
+                        // none is stored, so the font key stays the untranslated string. Apply (or
+                        // clear) it: a string with no mapped font gets the main one.
                         var fixedFont = ResolveTmpFont(TextPipeline.RecallSourceText(tapTmp.TMProComponent, original));
-                        if (fixedFont != null) FontProvider.TryApply(tapTmp.TMProComponent, fixedFont);
+                        FontProvider.TryApply(tapTmp.TMProComponent, fixedFont);
 
                         if (WkLocPlugin.Cfg.DebugLog.Value)
                             Debug.Log($"[WKLoc] TAnim font now=[{(tapTmp.TMProComponent.font != null ? tapTmp.TMProComponent.font.name : "<null>")}] go='{tapTmp.TMProComponent.gameObject.name}'");
