@@ -6,6 +6,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using WKLoc.Apply;
+using WKLoc.Collect;
 using WKLoc.Core;
 using Xunit;
 using static WKLoc.Tests.Game;
@@ -182,14 +183,17 @@ namespace WKLoc.Tests
         public void TextureDump_WritesRealPixels_AlsoFromTheRendererScan()
         {
             string dump = Path.Combine(LangDir, "Texture_Dump");
-            Run("image J12a dumpme 4x2", "mesh J12b meshdump 8x8", "frame 200");
+            TextureCollector.MaxSize = 8;
+            try { Run("image J12a dumpme 4x2", "image J12c bigsprite 16x16", "mesh J12b meshdump 8x8", "mesh J12d bigmesh 16x8", "frame 200"); }
+            finally { TextureCollector.MaxSize = 0; }
             WaitFor(Path.Combine(dump, "meshdump.png"));
             var (w, h, pixels) = ReadPng(File.ReadAllBytes(Path.Combine(dump, "dumpme.png")));
             // The host's pattern, bottom row first; the PNG holds the top row first.
             byte[] pattern = Enumerable.Range(0, 32).Select(i => (byte)(i % 4 == 3 ? 255 : i * 7)).ToArray();
             Assert.Equal((4, 2), (w, h));
             Assert.Equal(pattern.Skip(16).Concat(pattern.Take(16)), pixels);
-            Assert.True(File.Exists(Path.Combine(dump, "meshdump.png")));
+            Assert.True(File.Exists(Path.Combine(dump, "bigsprite.png")));
+            Assert.False(File.Exists(Path.Combine(dump, "bigmesh.png")));
         }
 
         [Fact]

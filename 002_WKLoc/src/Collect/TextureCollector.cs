@@ -82,12 +82,14 @@ namespace WKLoc.Collect
             foreach (var m in mats)
             {
                 if (m == null) continue;
-                if (m.HasProperty("_MainTex") && m.mainTexture != null) DumpOne(m.mainTexture);
+                // The MaxSize limit applies to material slots only. Rejected textures are not
+                // recorded, so the check runs again each time.
+                if (m.HasProperty("_MainTex") && m.mainTexture != null && TextureSlots.ShouldDump(m.mainTexture.width, m.mainTexture.height, MaxSize)) DumpOne(m.mainTexture);
                 foreach (var slot in TextureSlots.Allowed)
                 {
                     if (!m.HasProperty(slot)) continue;
                     var tex = m.GetTexture(slot);
-                    if (tex != null) DumpOne(tex);
+                    if (tex != null && TextureSlots.ShouldDump(tex.width, tex.height, MaxSize)) DumpOne(tex);
                 }
             }
         }
@@ -101,10 +103,6 @@ namespace WKLoc.Collect
             if (_dumped.Contains(name)) return;
             // Recorded so later encounters skip the swapper lookup.
             if (TextureSwapper.Has(name)) { _dumped.Add(name); return; } // already modded — nothing to dump
-
-            // The limit applies to every dump path here, sprites and RawImages included. Rejected
-            // textures are not recorded, so the check runs again each time.
-            if (MaxSize > 0 && !TextureSlots.ShouldDump(src.width, src.height, MaxSize)) return; // leave untouched
 
             try
             {
