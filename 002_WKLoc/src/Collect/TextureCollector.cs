@@ -82,16 +82,23 @@ namespace WKLoc.Collect
             foreach (var m in mats)
             {
                 if (m == null) continue;
-                // The MaxSize limit applies to material slots only. Rejected textures are not
-                // recorded, so the check runs again each time.
-                if (m.HasProperty("_MainTex") && m.mainTexture != null && TextureSlots.ShouldDump(m.mainTexture.width, m.mainTexture.height, MaxSize)) DumpOne(m.mainTexture);
+                if (m.HasProperty("_MainTex") && m.mainTexture != null) DumpSlot(m.mainTexture);
                 foreach (var slot in TextureSlots.Allowed)
                 {
                     if (!m.HasProperty(slot)) continue;
                     var tex = m.GetTexture(slot);
-                    if (tex != null && TextureSlots.ShouldDump(tex.width, tex.height, MaxSize)) DumpOne(tex);
+                    if (tex != null) DumpSlot(tex);
                 }
             }
+        }
+
+        /// <summary>
+        /// The MaxSize limit applies to material slots only. Rejected textures are not recorded,
+        /// so the check runs again each time.
+        /// </summary>
+        private static void DumpSlot(Texture tex)
+        {
+            if (TextureSlots.ShouldDump(tex.width, tex.height, MaxSize)) DumpOne(tex);
         }
 
         private static void DumpTexture(Texture src, string rawName, Rect? region)
