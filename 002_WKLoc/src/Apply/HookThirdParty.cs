@@ -118,9 +118,10 @@ namespace WKLoc.Apply
                     if (__instance is Febucci.UI.TextAnimator_TMP tapTmp && tapTmp.TMProComponent != null)
                     {
                         // A new string is the source, unless it is the translation of the source
-                        // already remembered, which the typewriter hands on.
+                        // already remembered, which the typewriter hands on. That source was
+                        // collected when it came, so the check captures nothing again.
                         string known = TextPipeline.RecallSourceText(tapTmp.TMProComponent, null);
-                        if (known == null || Translate(known) != original)
+                        if (known == null || ThirdPartyTextTranslator.TranslateOrCapture(known, WkLocPlugin.Store.Resolve, _ => { }) != original)
                             TextPipeline.RememberSourceText(tapTmp.TMProComponent, original);
                         // The font is looked up by the remembered source text, or by original when
                         // none is stored, so the font key stays the untranslated string. Apply (or
