@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using BepInEx;
 using Febucci.UI;
@@ -66,6 +67,17 @@ public sealed class GameHost
                 if (numbers.Count == 0) { types.Add(typeof(bool)); numbers.Add(true); }
                 typeof(TMP_Text).GetMethod("SetText", types.ToArray()).Invoke(Get<TextMeshProUGUI>(name), new object[] { parts[0] }.Concat(numbers).ToArray());
                 Print(name);
+                break;
+            case "spawn":
+                string[] spawn = text.Split(new[] { ' ' }, 2);
+                var spawned = _objects[spawn[0]] = new GameObject(spawn[0]);
+                spawned.SetActive(false);
+                Type kind = name == "world" ? typeof(TextMeshPro) : name == "text" ? typeof(Text) : typeof(TextMeshProUGUI);
+                // As a scene file gives it: into the serialized field, not through the text setter.
+                kind.GetField(kind == typeof(Text) ? "m_Text" : "m_text", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .SetValue(spawned.AddComponent(kind), spawn.ElementAtOrDefault(1) ?? "");
+                spawned.SetActive(true);
+                Print(spawn[0]);
                 break;
             case "console": Get<TextMeshProUGUI>(name, Get<CommandConsole>("CommandConsole").transform).text = text; Print(name); break;
             case "scrawl": var scrawl = Get<UT_TextScrawl>(name); Get<TextMeshProUGUI>(name); scrawl.ShowText(text); Print(name); break;

@@ -16,12 +16,6 @@ namespace WKLoc.Tests
     /// <summary>One test a job of the plug-in, driven through the host as the game drives it.</summary>
     public class PluginJobTests
     {
-        /// <summary>A text as a scene holds it: its text is serialized, not set through the setter.</summary>
-        private sealed class SceneText : TextMeshProUGUI
-        {
-            public string Serialized { set => m_text = value; }
-        }
-
         [Fact]
         public void Start_LoadsTranslationsSkippingBadFilesAndLogsScenes()
         {
@@ -38,7 +32,7 @@ namespace WKLoc.Tests
             Write("j2.json", @"{'Exact':{'Open door':'Открыть дверь','Ammo: {0}/{1}':'Патроны: {0} из {1}'},
                 'Regex':{'Floor (\\d+)':'Этаж $1'},'SplitterRegex':{'(.+) - (.+)':'$1 — $2'}}");
             string o = Run("tmp J2a Open door", "text J2b Ammo: 5/10", "tmp J2c Floor 7", "tmp J2d Open door - Floor 2",
-                "settext J2e Ammo: {0}/{1}|3|9", "tmp J2f Not known", "console J2g Open door");
+                "settext J2e Ammo: {0}/{1}|3|9", "tmp J2f Not known", "console J2g Open door", "spawn tmp J2h Open door");
             Assert.StartsWith("\"Открыть дверь\"", Line(o, "J2a"));
             Assert.StartsWith("\"Патроны: 5 из 10\"", Line(o, "J2b"));
             Assert.StartsWith("\"Этаж 7\"", Line(o, "J2c"));
@@ -48,12 +42,7 @@ namespace WKLoc.Tests
             Assert.StartsWith("\"Open door\"", Line(o, "J2g"));
             Assert.Contains("HIT 'J2a'", o);
             Assert.Contains("NO-MATCH 'J2f'", o);
-
-            var go = new GameObject("J2h");
-            go.SetActive(false);
-            go.AddComponent<SceneText>().Serialized = "Open door";
-            go.SetActive(true);
-            Assert.Equal("Открыть дверь", go.GetComponent<TMP_Text>().text);
+            Assert.StartsWith("\"Открыть дверь\"", Line(o, "J2h"));
         }
 
         [Fact]
