@@ -36,7 +36,7 @@ namespace WKLoc.Tests
         public void Refresh_ShowsTheTextTheGameGaveLast()
         {
             Write("r4.json", "{'Exact':{'Options':'Настройки','Score: {0}':'Счёт: {0}'}}");
-            foreach (string k in new[] { "tmp", "text" })
+            foreach (string k in new[] { "tmp", "text", "scrawl", "tanim", "typewriter" })
             {
                 string scene = Run($"{k} {k}R4a Start game", $"{k} {k}R4a Paste", $"{k} {k}R4b Start game", $"{k} {k}R4b", "scene 0");
                 string reload = Run("key F7", "frame");

@@ -43,21 +43,18 @@ namespace WKLoc.Apply
             [HarmonyPrefix]
             public static void BeforeScrawlStarts(UT_TextScrawl __instance, ref string s)
             {
-                if (TextPipeline.Enabled)
+                // The untranslated string is kept, also while translation is off, so later reapply
+                // and font lookups can recover the source from the child text component.
+                string source = s;
+                if (TextPipeline.Enabled) s = Translate(s);
+                var tmp = __instance.GetComponentInChildren<TMPro.TMP_Text>(true);
+                if (tmp != null)
+                    TextPipeline.RememberSourceText(tmp, source);
+                else
                 {
-                    // The untranslated string is kept so later reapply and font lookups can
-                    // recover the source from the child text component.
-                    string source = s;
-                    s = Translate(s);
-                    var tmp = __instance.GetComponentInChildren<TMPro.TMP_Text>(true);
-                    if (tmp != null)
-                        TextPipeline.RememberSourceText(tmp, source);
-                    else
-                    {
-                        var legacy = __instance.GetComponentInChildren<Text>(true);
-                        if (legacy != null)
-                            TextPipeline.RememberSourceText(legacy, source);
-                    }
+                    var legacy = __instance.GetComponentInChildren<Text>(true);
+                    if (legacy != null)
+                        TextPipeline.RememberSourceText(legacy, source);
                 }
                 // The depth is incremented even when the pipeline is disabled, so the finalizer's
                 // unconditional decrement always balances it.
@@ -78,15 +75,13 @@ namespace WKLoc.Apply
             [HarmonyPrefix]
             public static void BeforeTypewriterStarts(Febucci.UI.Core.TypewriterCore __instance, ref string text)
             {
-                if (TextPipeline.Enabled)
-                {
-                    // The untranslated string is remembered on the animator's text, so the TAnim
-                    // hook that parses the translation next still finds the source and its font.
-                    var animator = __instance.GetComponent<Febucci.UI.TextAnimator_TMP>();
-                    if (animator != null && animator.TMProComponent != null)
-                        TextPipeline.RememberSourceText(animator.TMProComponent, text);
-                    text = Translate(text);
-                }
+                // The untranslated string is remembered on the animator's text, also while translation
+                // is off, so the TAnim hook that parses the translation next still finds the source
+                // and its font.
+                var animator = __instance.GetComponent<Febucci.UI.TextAnimator_TMP>();
+                if (animator != null && animator.TMProComponent != null)
+                    TextPipeline.RememberSourceText(animator.TMProComponent, text);
+                if (TextPipeline.Enabled) text = Translate(text);
                 TextPipeline.HookSuppressionDepth++;
             }
 
@@ -100,6 +95,19 @@ namespace WKLoc.Apply
             [HarmonyPrefix]
             public static void BeforeAnimatorParse(Febucci.UI.Core.TAnimCore __instance, ref string textToParse)
             {
+                // Null becomes empty here, so the comparison and RememberSourceText never
+                // receive null.
+                string original = textToParse ?? string.Empty;
+                var tapTmp = __instance as Febucci.UI.TextAnimator_TMP;
+                if (tapTmp != null && tapTmp.TMProComponent != null)
+                {
+                    // A new string is the source, also while translation is off, unless it is the
+                    // translation of the source already remembered, which the typewriter hands on.
+                    // That source was collected when it came, so the check captures nothing again.
+                    string known = TextPipeline.RecallSourceText(tapTmp.TMProComponent, null);
+                    if (known == null || ThirdPartyTextTranslator.TranslateOrCapture(known, WkLocPlugin.Store.Resolve, _ => { }) != original)
+                        TextPipeline.RememberSourceText(tapTmp.TMProComponent, original);
+                }
                 if (TextPipeline.Enabled)
                 {
                     if (WkLocPlugin.Cfg.DebugLog.Value)
@@ -110,19 +118,10 @@ namespace WKLoc.Apply
                         Debug.Log($"[WKLoc] TAnim.ConvertText src=[{src2}] len={src2.Length} hit={(hit ? "YES" : "NO")}");
                     }
 
-                    // Null becomes empty here, so the comparison and RememberSourceText never
-                    // receive null.
-                    string original = textToParse ?? string.Empty;
                     textToParse = Translate(textToParse);
 
-                    if (__instance is Febucci.UI.TextAnimator_TMP tapTmp && tapTmp.TMProComponent != null)
+                    if (tapTmp != null && tapTmp.TMProComponent != null)
                     {
-                        // A new string is the source, unless it is the translation of the source
-                        // already remembered, which the typewriter hands on. That source was
-                        // collected when it came, so the check captures nothing again.
-                        string known = TextPipeline.RecallSourceText(tapTmp.TMProComponent, null);
-                        if (known == null || ThirdPartyTextTranslator.TranslateOrCapture(known, WkLocPlugin.Store.Resolve, _ => { }) != original)
-                            TextPipeline.RememberSourceText(tapTmp.TMProComponent, original);
                         // The font is looked up by the remembered source text, or by original when
                         // none is stored, so the font key stays the untranslated string. Apply (or
                         // clear) it: a string with no mapped font gets the main one.
