@@ -69,7 +69,9 @@ namespace WKLoc.Core
 
         private void WorkerLoop()
         {
-            while (true)
+            // Checked before each wait too, since Dispose may have released the event while a
+            // long delay outlasted its join.
+            while (!_disposed)
             {
                 _signal.WaitOne();
                 if (_disposed) return;

@@ -109,14 +109,17 @@ namespace WKLoc.Tests
         public void ThirdPartyText_IsTranslatedBeforeItIsParsed()
         {
             Write("j8.json", "{'Exact':{'the end':'конец','Run!':'Беги!'},'StringFontOverride':{'Run!':'alt'}}");
-            string o = Run("scrawl J8a The End", "typewriter J8b Run!", "tanim J8c Run!", "tanim J8d Привет", "tanim J8e Run!", "tanim J8e Not in the files");
+            string o = Run("scrawl J8a The End", "typewriter J8b Run!", "tanim J8c Run!", "tanim J8d Привет", "tanim J8e Run!", "tanim J8e Not in the files", "scrawl J8f x", "text J8f Run!");
             string off = Run("key F6", "frame");
-            Run("key F6", "frame");
+            string on = Run("key F6", "frame");
             Assert.StartsWith("\"конец\" font=none", Line(o, "J8a"));
             Assert.StartsWith("\"Беги!\" font=alt", Line(o, "J8b"));
             Assert.StartsWith("\"Беги!\" font=alt", Line(o, "J8c"));
             Assert.StartsWith("\"Привет\"", Line(o, "J8d"));
             Assert.StartsWith("\"Not in the files\" font=main ", Line(o, "J8e"));
+            // A legacy text with a scrawl keeps its hand-drawn font, also when it is reapplied.
+            Assert.Contains("font=none", Line(o, "J8f"));
+            Assert.Contains("font=none", Line(on, "J8f"));
             Assert.StartsWith("\"Run!\"", Line(off, "J8b"));
             Assert.StartsWith("\"Not in the files\"", Line(off, "J8e"));
         }

@@ -115,17 +115,13 @@ namespace WKLoc.Apply
         {
             if (!WkLocPlugin.Cfg.EnableHotkeys.Value) return;
             if (_inputBroken) return;
+            // Only the key reads are guarded, so a failing reload or refresh is not taken for
+            // missing input.
+            bool toggle, reload;
             try
             {
-                if (Input.GetKeyDown(WkLocPlugin.Cfg.ToggleKey.Value))
-                {
-                    TextPipeline.Enabled = !TextPipeline.Enabled;
-                    if (TextPipeline.Enabled) TextureSwapper.ReplaceAllInScene();
-                    ForceRefresh();
-                    Debug.Log("[WKLoc] Translation " + (TextPipeline.Enabled ? "ON" : "OFF"));
-                }
-                if (Input.GetKeyDown(WkLocPlugin.Cfg.ReloadKey.Value))
-                    ReloadAll();
+                toggle = Input.GetKeyDown(WkLocPlugin.Cfg.ToggleKey.Value);
+                reload = Input.GetKeyDown(WkLocPlugin.Cfg.ReloadKey.Value);
             }
             catch (Exception e)
             {
@@ -133,7 +129,17 @@ namespace WKLoc.Apply
                 // Do not spam it.
                 _inputBroken = true;
                 Debug.LogWarning("[WKLoc] Legacy Input unavailable, hotkeys disabled: " + e.Message);
+                return;
             }
+            if (toggle)
+            {
+                TextPipeline.Enabled = !TextPipeline.Enabled;
+                if (TextPipeline.Enabled) TextureSwapper.ReplaceAllInScene();
+                ForceRefresh();
+                Debug.Log("[WKLoc] Translation " + (TextPipeline.Enabled ? "ON" : "OFF"));
+            }
+            if (reload)
+                ReloadAll();
         }
     }
 

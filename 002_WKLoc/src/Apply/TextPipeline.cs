@@ -167,7 +167,7 @@ namespace WKLoc.Apply
                     TranslateInPlace(t);
                     break;
                 case Text t:
-                    if (Enabled) ApplyFont(t);
+                    if (Enabled && !TextGuards.HasScrawl(t)) ApplyFont(t);
                     ResizeOnce(t);
                     if (TextGuards.HasScrawl(t)) break;  // hand-drawn font: protected from the font swap
                     if (TextGuards.IsInputChild(t)) break;
@@ -341,10 +341,10 @@ namespace WKLoc.Apply
             // Stores the final adapted translation, the value later reads return.
             SetAssigned(component, text);
 
-            // Apply (or clear) the font mapped for the original.
+            // Apply (or clear) the font mapped for the original; scrawl text keeps its hand-drawn font.
             var platformFont = WkLocPlugin.Store.GetFont(orig);
-            if (component is TMP_Text tmp) FontProvider.TryApply(tmp, FontProvider.GetTmp(platformFont));
-            else if (component is Text legacy2) FontProvider.TryApply(legacy2, FontProvider.GetLegacy(platformFont));
+            if (component is TMP_Text tmp && !TextGuards.HasScrawl(tmp)) FontProvider.TryApply(tmp, FontProvider.GetTmp(platformFont));
+            else if (component is Text legacy2 && !TextGuards.HasScrawl(legacy2)) FontProvider.TryApply(legacy2, FontProvider.GetLegacy(platformFont));
 
             // Size fit once per component, then queue the size directives for the original.
             ResizeOnce(component);
@@ -373,7 +373,7 @@ namespace WKLoc.Apply
 
         // Re-translate an already-live component in place after a translation update, with no new
         // assignment from the game: translating again, or restoring the original when the target
-        // language has no entry. applyFont=false leaves the TMP font untouched.
+        // language has no entry. applyFont=false leaves the font untouched.
         public static void Reapply(object component, bool applyFont = true)
         {
             if (component == null) return;
@@ -443,7 +443,7 @@ namespace WKLoc.Apply
                     ResizeOnce(innerTmp.textComponent);
                 }
                 string platformFont = WkLocPlugin.Store.GetFont(источник);
-                if (component is Text compatibilityText) FontProvider.TryApply(compatibilityText, FontProvider.GetLegacy(platformFont));
+                if (applyFont && component is Text compatibilityText) FontProvider.TryApply(compatibilityText, FontProvider.GetLegacy(platformFont));
                 else if (applyFont && component is TMP_Text nativeText) FontProvider.TryApply(nativeText, FontProvider.GetTmp(platformFont));
 
                 // Queue a rebuild of the enclosing OS_File's backplate after the text change.

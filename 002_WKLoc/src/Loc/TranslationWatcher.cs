@@ -40,11 +40,12 @@ namespace WKLoc.Loc
                 Debug.LogWarning("[WKLoc] Auto-reload watcher skipped: lang dir not found: " + langDir);
                 return;
             }
+            FileSystemWatcher w = null;
             try
             {
                 // Recursive, so edits in subfolders also arm a reload. FileName covers create,
                 // delete and rename; LastWrite covers content saves.
-                var w = new FileSystemWatcher(langDir)
+                w = new FileSystemWatcher(langDir)
                 {
                     IncludeSubdirectories = true,
                     NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite,
@@ -63,6 +64,7 @@ namespace WKLoc.Loc
             catch (Exception e)
             {
                 Debug.LogWarning("[WKLoc] Auto-reload watcher unavailable: " + e.Message);
+                if (w != null) w.Dispose();
                 _fsw = null;
             }
         }
