@@ -1,4 +1,3 @@
-// WKLocModApp/Apply/HookTextures.cs
 using System;
 using HarmonyLib;
 using UnityEngine;
@@ -16,7 +15,7 @@ namespace WKLoc.Apply
     [HarmonyPatch]
     public static class HookTextures
     {
-        // --- 0. reactive: texture changed on an existing component -------------
+        // --- reactive: texture changed on an existing component -------------
 
         /// <summary>
         /// Runs every time a MaskableGraphic gets enabled (OnEnable). If the component being
@@ -38,7 +37,7 @@ namespace WKLoc.Apply
             catch { }
         }
 
-        // --- 1. setters ----------------------------------------------------------
+        // --- setters ----------------------------------------------------------
 
         public static Sprite FilterSprite(Sprite value)
         {
@@ -92,7 +91,7 @@ namespace WKLoc.Apply
         [HarmonyPrefix]
         public static void Raw_Set(ref Texture value) { value = FilterTexture(value); }
 
-        // --- 2. dynamic Resources.Load (generated sprites are requested this way) ------
+        // --- dynamic Resources.Load (generated sprites are requested this way) ------
 
         [HarmonyPatch(typeof(Resources), nameof(Resources.Load), new Type[] { typeof(string), typeof(Type) })]
         [HarmonyPostfix]

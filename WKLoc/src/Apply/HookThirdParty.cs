@@ -1,4 +1,3 @@
-// WKLocModApp/Apply/HookThirdParty.cs
 using System;
 using HarmonyLib;
 using UnityEngine;
