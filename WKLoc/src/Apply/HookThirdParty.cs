@@ -111,10 +111,10 @@ namespace WKLoc.Apply
                 {
                     if (WkLocPlugin.Cfg.DebugLog.Value)
                     {
-                        string src2 = textToParse ?? "<null>";
-                        string res = WkLocPlugin.Store.Resolve(src2);
-                        bool hit = res != null && res != src2;
-                        Debug.Log($"[WKLoc] TAnim.ConvertText src=[{src2}] len={src2.Length} hit={(hit ? "YES" : "NO")}");
+                        string src = textToParse ?? "<null>";
+                        string res = WkLocPlugin.Store.Resolve(src);
+                        bool hit = res != null && res != src;
+                        Debug.Log($"[WKLoc] TAnim.ConvertText src=[{src}] len={src.Length} hit={(hit ? "YES" : "NO")}");
                     }
 
                     textToParse = Translate(textToParse);

@@ -323,7 +323,7 @@ namespace WKLoc.Apply
                 // Only strings with at least one letter from the class are collected. Digits or
                 // punctuation alone are not.
                 if (_hasLetters.IsMatch(orig))
-                    WKLoc.Collect.TextCollector.Capture(orig);
+                    TextCollector.Capture(orig);
                 // Stores the adapted string, since that is what the component reads back when it
                 // differs from orig.
                 SetAssigned(component, text);
@@ -332,10 +332,10 @@ namespace WKLoc.Apply
             if (WkLocPlugin.Cfg.DebugLog.Value)
             {
                 string kind = component is TMP_Text ? "TMP" : "Text";
-                string nm = component is TMP_Text ttt ? ttt.gameObject.name : (component is Text tt ? tt.gameObject.name : "?");
+                string nm = component is TMP_Text tmpText ? tmpText.gameObject.name : (component is Text legacyText ? legacyText.gameObject.name : "?");
                 UnityEngine.Debug.Log("[WKLoc] Process " + kind + " HIT '" + nm + "' orig='" + Trunc(orig) + "' -> '" + Trunc(resolved) + "'");
             }
-            text = resolved + "";
+            text = resolved;
             if (component is Text legacy) { legacy.supportRichText = true; text = AdaptLegacyRichText(legacy, text); }
             else if (component is InputField inputField) PrepareInputRichText(inputField, ref text);
             // Stores the final adapted translation, the value later reads return.
@@ -365,10 +365,10 @@ namespace WKLoc.Apply
             string resolved = WkLocPlugin.Store.Resolve(orig);
             if (resolved == null || resolved == text)
             {
-                if (_hasLetters.IsMatch(orig)) WKLoc.Collect.TextCollector.Capture(orig);
+                if (_hasLetters.IsMatch(orig)) TextCollector.Capture(orig);
                 return;
             }
-            text = resolved + "";
+            text = resolved;
         }
 
         // Re-translate an already-live component in place after a translation update, with no new
@@ -379,7 +379,7 @@ namespace WKLoc.Apply
             if (component == null) return;
             if (component is Component cmp && TextGuards.IsCommandConsole(cmp)) return;
 
-            string текущий = component switch
+            string current = component switch
             {
                 TMP_Text tmp => tmp.text,
                 Text text => text.text,
@@ -387,12 +387,12 @@ namespace WKLoc.Apply
                 TMP_InputField input => input.text,
                 _ => null,
             };
-            if (текущий == null) return;
+            if (current == null) return;
 
-            string источник = RecallSourceText(component, текущий);
+            string source = RecallSourceText(component, current);
             string target = Enabled
-                ? (WkLocPlugin.Store.Resolve(источник) ?? источник)
-                : источник;
+                ? (WkLocPlugin.Store.Resolve(source) ?? source)
+                : source;
             if (component is Text legacyTarget)
             {
                 legacyTarget.supportRichText = true;
@@ -404,9 +404,9 @@ namespace WKLoc.Apply
                 (component is Text || component is InputField || component is TMP_InputField))
             {
                 bool isInput = component is InputField || component is TMP_InputField;
-                UnityEngine.Debug.Log($"[WKLoc] Reapply {(isInput ? "Input" : "Text")} '{cmp2.gameObject.name}' enabled={Enabled} change={текущий != target} cur='{Trunc(текущий)}' orig='{Trunc(источник)}' tgt='{Trunc(target)}'");
+                UnityEngine.Debug.Log($"[WKLoc] Reapply {(isInput ? "Input" : "Text")} '{cmp2.gameObject.name}' enabled={Enabled} change={current != target} cur='{Trunc(current)}' orig='{Trunc(source)}' tgt='{Trunc(target)}'");
             }
-            if (текущий != target)
+            if (current != target)
             {
                 SuppressSetterHooks = true;
                 try
@@ -423,7 +423,7 @@ namespace WKLoc.Apply
             SetAssigned(component, target);
             // Refreshes the cached directives for the source, so a later consume with nothing
             // pending uses the current language's size.
-            CacheTextDirectives(component, источник);
+            CacheTextDirectives(component, source);
 
             if (Enabled)
             {
@@ -442,7 +442,7 @@ namespace WKLoc.Apply
                 {
                     ResizeOnce(innerTmp.textComponent);
                 }
-                string platformFont = WkLocPlugin.Store.GetFont(источник);
+                string platformFont = WkLocPlugin.Store.GetFont(source);
                 if (applyFont && component is Text compatibilityText) FontProvider.TryApply(compatibilityText, FontProvider.GetLegacy(platformFont));
                 else if (applyFont && component is TMP_Text nativeText) FontProvider.TryApply(nativeText, FontProvider.GetTmp(platformFont));
 
@@ -453,7 +453,7 @@ namespace WKLoc.Apply
                     OsFileBackplateRefresher.Queue(oti.GetComponentInParent<OS_File>(), 2);
 
                 // Full callers also apply the size directives of the source.
-                if (applyFont) { SetPendingTextDirectives(component, источник); PostTransform(component); }
+                if (applyFont) { SetPendingTextDirectives(component, source); PostTransform(component); }
             }
         }
 
