@@ -39,7 +39,7 @@ namespace WKLoc.Assets
                 if (bundlePath == null)
                     log.LogInfo("No font AssetBundle with TMP/legacy fonts found next to the plugin.");
                 else
-                    log.LogInfo("Font AssetBundle loaded: " + System.IO.Path.GetFileName(bundlePath));
+                    log.LogInfo("Font AssetBundle loaded: " + Path.GetFileName(bundlePath));
 
                 // A null or blank override counts as "no override".
                 string wantedTmp = overrideTmpName?.Trim() ?? "";
@@ -118,7 +118,7 @@ namespace WKLoc.Assets
                 }
                 catch (Exception e)
                 {
-                    log.LogDebug("Skipped font bundle candidate '" + System.IO.Path.GetFileName(file) + "': " + e.Message);
+                    log.LogDebug("Skipped font bundle candidate '" + Path.GetFileName(file) + "': " + e.Message);
                 }
                 finally
                 {
@@ -137,8 +137,7 @@ namespace WKLoc.Assets
             if (_fallbackDone || _mainTmp == null) return;
             try
             {
-                System.Collections.Generic.List<TMP_FontAsset> list =
-                    TMP_Settings.fallbackFontAssets;
+                List<TMP_FontAsset> list = TMP_Settings.fallbackFontAssets;
                 // If TMP settings are not available yet, the flag stays false so a later call can
                 // register the font.
                 if (list == null) return;
@@ -167,7 +166,7 @@ namespace WKLoc.Assets
                 : f;
         }
 
-        public static void TryApply(TMP_Text text) { TryApply(text, (TMP_FontAsset)null); }
+        public static void TryApply(TMP_Text text) { TryApply(text, null); }
 
         public static void TryApply(TMP_Text text, TMP_FontAsset font)
         {
@@ -179,7 +178,7 @@ namespace WKLoc.Assets
                 text.font = target;
         }
 
-        public static void TryApply(LegacyText text) { TryApply(text, (Font)null); }
+        public static void TryApply(LegacyText text) { TryApply(text, null); }
 
         public static void TryApply(LegacyText text, Font font)
         {

@@ -71,7 +71,7 @@ namespace WKLoc.Assets
 
         public static void Init(string langDir, ManualLogSource log)
         {
-            string textureDir = System.IO.Path.Combine(langDir, "Texture");
+            string textureDir = Path.Combine(langDir, "Texture");
             if (!Directory.Exists(textureDir))
             {
                 log.LogInfo("No Texture dir.");
@@ -87,7 +87,7 @@ namespace WKLoc.Assets
             Texture2D candidate = null;
             try
             {
-                string origName = TextureNameNormalizer.GetOriginalName(System.IO.Path.GetFileNameWithoutExtension(file));
+                string origName = TextureNameNormalizer.GetOriginalName(Path.GetFileNameWithoutExtension(file));
                 if (string.IsNullOrEmpty(origName))
                     return false;
 
@@ -137,14 +137,14 @@ namespace WKLoc.Assets
             _pendingRetiredSprites.Clear();
             _variantCache.Clear();
 
-            string textureDir = System.IO.Path.Combine(langDir, "Texture");
+            string textureDir = Path.Combine(langDir, "Texture");
             var refreshed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (Directory.Exists(textureDir))
             {
                 foreach (string file in Directory.GetFiles(textureDir, "*.png"))
                 {
                     string origName = TextureNameNormalizer.GetOriginalName(
-                        System.IO.Path.GetFileNameWithoutExtension(file));
+                        Path.GetFileNameWithoutExtension(file));
                     // An already-mapped name counts as refreshed even if its edited PNG fails to
                     // load, so the old texture stays.
                     if (_textureMap.ContainsKey(origName))
@@ -277,12 +277,9 @@ namespace WKLoc.Assets
 
             // Geometry: pivot normalized against the original rect, pixels-per-unit and border
             // scaled to the replacement texture's size.
-            var pn = SpriteGeometry.NormalizedPivot(current.pivot.x, current.pivot.y, current.rect.width, current.rect.height);
-            float pivotX = pn.Item1;
-            float pivotY = pn.Item2;
+            var (pivotX, pivotY) = SpriteGeometry.NormalizedPivot(current.pivot.x, current.pivot.y, current.rect.width, current.rect.height);
             float ppu = SpriteGeometry.MatchedPpu(current.pixelsPerUnit, current.rect.width, r.width);
-            var br = SpriteGeometry.ScaleBorder(current.border.x, current.border.y, current.border.z, current.border.w, current.rect.width, current.rect.height, r.width, r.height);
-            float bL = br.Item1, bB = br.Item2, bR = br.Item3, bT = br.Item4;
+            var (bL, bB, bR, bT) = SpriteGeometry.ScaleBorder(current.border.x, current.border.y, current.border.z, current.border.w, current.rect.width, current.rect.height, r.width, r.height);
 
             // Pivot, ppu and the scaled border depend on the source sprite, not only its name.
             string vKey = name + "|" + Math.Round(pivotX, 4) + "|" + Math.Round(pivotY, 4) + "|" + Math.Round(ppu, 3) + "|"

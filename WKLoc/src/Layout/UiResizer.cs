@@ -167,7 +167,7 @@ namespace WKLoc.Layout
                 : (l.Contains("bottom") || l.Contains("lower") || l.Contains("baseline")) ? "Lower" : "Middle";
             string horz = l.Contains("left") ? "Left" : (l.Contains("right") ? "Right" : "Center");
             TextAnchor r;
-            return Enum.TryParse(vert + horz, out r) ? (TextAnchor?)r : null; // Upper/Middle/Lower* are valid enum names
+            return Enum.TryParse(vert + horz, out r) ? r : null; // Upper/Middle/Lower* are valid enum names
         }
 
         /// <summary>
